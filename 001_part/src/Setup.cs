@@ -20,7 +20,7 @@ using Microsoft.Win32;
 [assembly:AssemblyProduct("Mitt Mail")]
 class Setup:Form{
  const string Key=@"Software\Microsoft\Windows\CurrentVersion\Uninstall\MittMail";
- static readonly string Target=@"C:\Program Files\Mitt Mail";
+ static readonly string Target=Environment.GetEnvironmentVariable("MITT_MAIL_INSTALL_DIR")??@"C:\Program Files\Mitt Mail";
  Button install;CheckBox desktop,launch,pinTaskbar,pinStart;Label status;ProgressBar progress;
  delegate bool EnumWindow(IntPtr window,IntPtr parameter);
  [DllImport("user32.dll")]static extern bool EnumWindows(EnumWindow callback,IntPtr parameter);
@@ -28,13 +28,14 @@ class Setup:Form{
  [DllImport("user32.dll")]static extern uint GetWindowThreadProcessId(IntPtr window,out uint process);
  [DllImport("user32.dll")]static extern bool PostMessage(IntPtr window,uint message,IntPtr wParam,IntPtr lParam);
  [STAThread]static void Main(string[] args){
-  Application.EnableVisualStyles();
   if(args.Length>0&&args[0]=="--inspect"){
    // Writes a summary of the embedded payload to args[1] without installing. It throws on any
    // entry containing ".." or a rooted path.
    using(var archive=new ZipArchive(Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))){foreach(var entry in archive.Entries)if(entry.FullName.Contains("..")||Path.IsPathRooted(entry.FullName))throw new Exception("Óörugg færsla í safnskrá");File.WriteAllText(args[1],"Mitt Mail 0.19.86\nPayload entries: "+archive.Entries.Count+"\nInstall path: "+Target+"\nAll-users Program Files installation; per-user mail data retained.\n");}
    return;
   }
+  // Visual styles come after --inspect, which shows nothing and so runs where no display is.
+  Application.EnableVisualStyles();
   if(args.Length==2&&args[0]=="--preview"){using(var form=new Setup())using(var preview=new Bitmap(form.Width,form.Height)){form.CreateControl();form.DrawToBitmap(preview,new Rectangle(0,0,form.Width,form.Height));foreach(Control control in form.Controls)control.DrawToBitmap(preview,new Rectangle(control.Left+3,control.Top+26,control.Width,control.Height));preview.Save(args[1],System.Drawing.Imaging.ImageFormat.Png);}return;}
   // The mutex is Local, so only one setup window can run per session.
   using(Mutex single=new Mutex(true,@"Local\MittMail-Setup",out bool firstInstance)){

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 class Uninstall {
-  static string Target = @"C:\Program Files\Mitt Mail";
+  static string Target = Environment.GetEnvironmentVariable("MITT_MAIL_INSTALL_DIR") ?? @"C:\Program Files\Mitt Mail";
 
   static void CheckTree(string path) {
     if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new Exception("Uppsetningin inniheldur tengda möppu. Fjarlægðu tengilinn áður en þú fjarlægir forritið.");
