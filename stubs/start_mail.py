@@ -41,6 +41,14 @@ PRINT_PAGE = """<!doctype html><html><head><meta charset="utf-8"><title>Prenta</
 <p>Velkomin í Mitt Mail</p></body></html>"""
 
 
+def say(text):
+    # The launcher that reads this output may be gone; the service goes on without it.
+    try:
+        print(text, file=sys.stderr, flush=True)
+    except OSError:
+        pass
+
+
 def write_whole(path, text):
     temp = path + ".tmp"
     with open(temp, "w", encoding="utf-8") as stream:
@@ -58,6 +66,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
             self.send_header(name, value)
         self.end_headers()
         self.wfile.write(data)
+
+    def log_message(self, format, *args):
+        say("%s - %s" % (self.address_string(), format % args))
 
     def signed_in(self):
         cookie = http.cookies.SimpleCookie(self.headers.get("Cookie", ""))
@@ -88,8 +99,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
         if self.path != "/api/desktop-close" or not self.signed_in() or self.headers.get("Origin") != origin:
             return self.send(403, "Forbidden")
         self.send(200, "{}", "application/json")
-        print("Desktop closed; stopping the mail service.", flush=True)
         threading.Thread(target=self.server.shutdown).start()
+        say("Desktop closed; stopping the mail service.")
 
 
 def main():
@@ -103,7 +114,7 @@ def main():
     try:
         fcntl.flock(lock, fcntl.LOCK_EX | fcntl.LOCK_NB)
     except OSError:
-        print("Mitt Mail workspace is already running for " + data, file=sys.stderr, flush=True)
+        say("Mitt Mail workspace is already running for " + data)
         return 3
     signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     server = http.server.ThreadingHTTPServer(("127.0.0.1", 0), Handler)
@@ -113,7 +124,7 @@ def main():
         write_whole(session, json.dumps({"url": url}))
         if args.port_file:
             write_whole(args.port_file, url)
-        print("Mail service listening on 127.0.0.1:%d" % server.server_port, flush=True)
+        say("Mail service listening on 127.0.0.1:%d" % server.server_port)
         server.serve_forever()
     finally:
         server.server_close()
