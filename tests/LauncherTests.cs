@@ -58,7 +58,16 @@ public class LauncherTests {
         Environment.SetEnvironmentVariable("MITT_MAIL_DATA_DIR", data);
         try {
             using (Mutex first = new Mutex(true, "Local\\MittMail-" + hash)) {
-                Launch("Main", (object)new[] { "mailto:anna@example.is", "mittmail:account?email=anna%40example.is&name=Anna+J%C3%B3nsd%C3%B3ttir" });
+                // A copy that missed the mutex would run the whole app; the wait is bounded and the
+                // app ended, so that fault fails the test instead of hanging it.
+                Thread second = new Thread(() => Launch("Main", (object)new[] { "mailto:anna@example.is", "mittmail:account?email=anna%40example.is&name=Anna+J%C3%B3nsd%C3%B3ttir" }));
+                second.Start();
+                bool returned = second.Join(30000);
+                if (!returned) {
+                    System.Windows.Forms.Application.Exit();
+                    second.Join(30000);
+                }
+                Assert.True(returned, "the second copy did not return");
                 first.ReleaseMutex();
             }
         } finally {
