@@ -37,7 +37,7 @@ public class LauncherTests {
     [Fact]
     public void FailureAdvisesClosingTheOlderCopyWhenTheFolderIsTaken() {
         using (Service service = new Service())
-        using (Process second = Support.Start("python3", "\"" + Path.Combine(Support.Bin, "start_mail.py") + "\" --no-open", "MITT_MAIL_DATA_DIR", service.Data)) {
+        using (Process second = Service.Run(service.Data, "")) {
             Action<string> log = (Action<string>)Delegate.CreateDelegate(typeof(Action<string>), typeof(Launcher).GetMethod("Log", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
             second.OutputDataReceived += (sender, e) => log(e.Data);
             second.ErrorDataReceived += (sender, e) => log(e.Data);

@@ -57,9 +57,13 @@ sealed class Service : IDisposable {
 
     public Service() {
         string portFile = Path.Combine(Data, "port.txt");
-        Process = Support.Start("python3", "\"" + Path.Combine(Support.Bin, "start_mail.py") + "\" --no-open --port-file \"" + portFile + "\"", "MITT_MAIL_DATA_DIR", Data);
+        Process = Run(Data, "--port-file \"" + portFile + "\"");
         Assert.True(Support.Pump(() => File.Exists(portFile) || Process.HasExited), "the service did not start");
         Url = File.ReadAllText(portFile).Trim();
+    }
+
+    public static Process Run(string data, string arguments) {
+        return Support.Start("python3", "\"" + Path.Combine(Support.Bin, "start_mail.py") + "\" --no-open " + arguments, "MITT_MAIL_DATA_DIR", data);
     }
 
     public void Dispose() {

@@ -82,11 +82,15 @@ internal sealed class MailNotifications : IDisposable {
         }
     }
 
-    private void Handle(string name, Dictionary<string, object> notification) {
+    private static string Text(Dictionary<string, object> notification, string name) {
         object value;
-        string window = notification != null && notification.TryGetValue("window", out value) ? value as string : null;
-        string title = notification != null && notification.TryGetValue("title", out value) ? value as string : null;
-        string text = notification != null && notification.TryGetValue("text", out value) ? value as string : null;
+        return notification != null && notification.TryGetValue(name, out value) ? value as string : null;
+    }
+
+    private void Handle(string name, Dictionary<string, object> notification) {
+        string window = Text(notification, "window");
+        string title = Text(notification, "title");
+        string text = Text(notification, "text");
         if (window == "open") {
             OnUi(open);
         } else if (window == "hide") {
