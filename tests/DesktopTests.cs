@@ -56,7 +56,7 @@ public sealed class DesktopTests : IDisposable {
         Assert.Equal(new Uri(service.Url).GetLeftPart(UriPartial.Authority) + "/", View(main).Source.ToString());
         Click(main, "Velkomin í Mitt Mail");
         Assert.True(Support.Pump(() => Children().Count == 1 && Title(Children()[0]) == "Velkomin í Mitt Mail"));
-        Assert.Equal("Skeyti · Mitt Mail", Children()[0].Text);
+        Assert.Equal("Velkomin í Mitt Mail", Children()[0].Text);
         Assert.True(Children()[0].Visible);
     }
 

@@ -47,7 +47,7 @@ class Setup:Form{
   Text="Uppsetning Mitt Mail";ClientSize=new Size(600,360);FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;StartPosition=FormStartPosition.CenterScreen;Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);
   BackColor=Color.FromArgb(245,248,252);
   var logo=new PictureBox{Left=24,Top=22,Width=100,Height=100,SizeMode=PictureBoxSizeMode.Zoom};
-  using(var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png"))logo.Image=new Bitmap(stream);
+  using(var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png"))using(var image=new Bitmap(stream))logo.Image=new Bitmap(image);
   Controls.Add(logo);
   Controls.Add(new Label{Left=145,Top=30,Width=420,Height=40,Text="Mitt Mail",Font=new Font("Segoe UI",23,FontStyle.Bold),ForeColor=Color.FromArgb(8,49,78)});
   Controls.Add(new Label{Left=148,Top=77,Width=420,Height=45,Text="Pósturinn þinn með útsýni til sjávar.\nÚtgáfa fyrir Windows · 0.19.86",Font=new Font("Segoe UI",10)});
@@ -172,7 +172,7 @@ class Setup:Form{
  /// alone.
  /// </summary>
  static void CommitFiles(string stage,string backup){
-  Directory.CreateDirectory(Target);Directory.CreateDirectory(backup);
+  bool created=!Directory.Exists(Target);Directory.CreateDirectory(Target);Directory.CreateDirectory(backup);
   var added=new List<string>();var backedUp=new HashSet<string>();string relative,destination,original;
   try{
    foreach(string source in Directory.GetFiles(stage,"*",SearchOption.AllDirectories)){
@@ -188,9 +188,10 @@ class Setup:Form{
    }
   }catch(Exception error){
    // The undo runs newest-first, and each step deletes the new file before moving the original
-   // back. If the restore itself fails, the error names the backup folder, because that folder
-   // then holds the only copy of the old files.
-   try{added.Reverse();foreach(string item in added){relative=item;destination=Path.Combine(Target,relative);original=Path.Combine(backup,relative);if(File.Exists(destination))File.Delete(destination);if(backedUp.Contains(relative))MoveFileWithRetry(original,destination);}}
+   // back. A Target that this commit created goes too, so a retry doesn't find a folder without
+   // the marker. If the restore itself fails, the error names the backup folder, because that
+   // folder then holds the only copy of the old files.
+   try{added.Reverse();foreach(string item in added){relative=item;destination=Path.Combine(Target,relative);original=Path.Combine(backup,relative);if(File.Exists(destination))File.Delete(destination);if(backedUp.Contains(relative))MoveFileWithRetry(original,destination);}if(created)Directory.Delete(Target,true);}
    catch(Exception restoreError){throw new IOException("Uppsetning mistókst og ekki tókst að endurheimta allar skrár. Afrit eldri útgáfu er í "+backup+"\n"+error.Message+"\n"+restoreError.Message,restoreError);}
    throw;
   }

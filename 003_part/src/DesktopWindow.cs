@@ -107,7 +107,7 @@ internal sealed class DesktopWindow : IDisposable {
   core.NavigationStarting+=delegate(object sender,CoreWebView2NavigationStartingEventArgs e){ if(e.Uri=="about:blank" || Local(e.Uri))return; e.Cancel=true; openExternal(e.Uri); if(form!=main) form.Close(); };
   core.NewWindowRequested+=OnNewWindow;
   core.WindowCloseRequested+=delegate { form.Close(); };
-  core.DocumentTitleChanged+=delegate { if(form!=main) form.Text="Skeyti · Mitt Mail"; };
+  core.DocumentTitleChanged+=delegate { if(form!=main) form.Text=core.DocumentTitle; };
   form.FormClosed+=delegate { view.Dispose(); };
   return view;
  }
