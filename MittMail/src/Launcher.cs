@@ -20,7 +20,7 @@ internal class Launcher {
     private static string AppVersion {
         get {
             Version version = typeof(Launcher).Assembly.GetName().Version;
-            return string.Concat(new object[] { version.Major, ".", version.Minor, ".", version.Build });
+            return version.Major + "." + version.Minor + "." + version.Build;
         }
     }
 
@@ -80,7 +80,7 @@ internal class Launcher {
             while (!File.Exists(ready) && !server.HasExited) {
                 if (watch.Elapsed.TotalSeconds >= StartupBudgetSeconds(preparingMailList)) throw new Exception("Póstþjónustan náði ekki að ljúka ræsingu.\nRæsingarskrá: " + logPath);
                 // The dialog appears only after 500 ms so a fast start shows no window.
-                if (watch.ElapsedMilliseconds >= 500L) {
+                if (watch.ElapsedMilliseconds >= 500) {
                     if (!dialog.Visible) dialog.Show();
                     status.Text = preparingMailList ? "Undirbý hraðari póstlista eftir uppfærslu.\nÞetta er aðeins gert einu sinni og getur tekið nokkrar mínútur fyrir stór póstsöfn." : "Opna Mitt Mail…";
                     // DoEvents keeps the dialog responsive, since this loop runs on the UI thread
@@ -306,7 +306,7 @@ internal class Launcher {
                 Log(server == null ? "Connected to an existing Mitt Mail service." : "Mail service started successfully.");
 
                 Application.EnableVisualStyles();
-                desktop = new DesktopWindow(url, dataDir, () => Application.Exit(), Log, null);
+                desktop = new DesktopWindow(url, dataDir, () => Application.Exit(), Log);
 
                 ContextMenuStrip menu = new ContextMenuStrip();
                 menu.Items.Add("Opna póst", null, (sender, e) => desktop.Open());
