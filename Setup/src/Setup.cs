@@ -102,8 +102,8 @@ class Setup:Form{
   foreach(Process candidate in Process.GetProcesses()){
    using(candidate){
     try{
-     // Only processes in this session are touched, and never the installer itself. Line 111 then
-     // reports any copy that keeps running elsewhere.
+     // Only processes in this session are touched, and never the installer itself. The check after the
+     // loop then reports any copy that keeps running elsewhere.
      if(candidate.Id==Process.GetCurrentProcess().Id||candidate.SessionId!=currentSession)continue;
      string executable=candidate.MainModule.FileName;
      bool bundled=executable.StartsWith(Target+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)||executable.StartsWith(userTarget+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);
@@ -191,7 +191,7 @@ class Setup:Form{
    // back. A Target that this commit created goes too, so a retry doesn't find a folder without
    // the marker. If the restore itself fails, the error names the backup folder, because that
    // folder then holds the only copy of the old files.
-   try{added.Reverse();foreach(string item in added){relative=item;destination=Path.Combine(Target,relative);original=Path.Combine(backup,relative);if(File.Exists(destination))File.Delete(destination);if(backedUp.Contains(relative))MoveFileWithRetry(original,destination);}if(created)Directory.Delete(Target,true);}
+   try{added.Reverse();foreach(string item in added){destination=Path.Combine(Target,item);original=Path.Combine(backup,item);if(File.Exists(destination))File.Delete(destination);if(backedUp.Contains(item))MoveFileWithRetry(original,destination);}if(created)Directory.Delete(Target,true);}
    catch(Exception restoreError){throw new IOException("Uppsetning mistókst og ekki tókst að endurheimta allar skrár. Afrit eldri útgáfu er í "+backup+"\n"+error.Message+"\n"+restoreError.Message,restoreError);}
    throw;
   }
@@ -208,7 +208,7 @@ class Setup:Form{
  static void RetargetLegacyShortcut(string path){
   if(!File.Exists(path))return;
   object shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-  dynamic shortcut=shell.GetType().InvokeMember("CreateShortcut",System.Reflection.BindingFlags.InvokeMethod,null,shell,new object[]{path});
+  dynamic shortcut=shell.GetType().InvokeMember("CreateShortcut",BindingFlags.InvokeMethod,null,shell,new object[]{path});
   string target=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","Mitt Mail","MittMail.exe");
    if(string.Equals(Convert.ToString(shortcut.TargetPath),target,StringComparison.OrdinalIgnoreCase))Link(path);
  }
